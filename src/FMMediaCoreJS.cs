@@ -1,0 +1,176 @@
+using System.Linq.Expressions;
+using System.Reflection.Emit;
+
+namespace EvnoTro.FMMedia
+{
+    public static partial class FMMediaCoreJS 
+    {
+        /// <summary>
+        /// Emits a statement that stores a new encoder in fmjpegEncoderArray at slot inputLabel,
+        /// replacing any encoder already there without closing it. fmjpeg_core_InitJS has to run
+        /// first so the array exists.
+        /// </summary>
+        public static string fmjpegEncoderCreateJS(ushort inputLabel)
+        {
+            return $"fmjpegEncoderArray[{inputLabel}] = new FMJPEGEncoder(ModuleLibfmmedia);";
+        }
+
+        /// <summary>
+        /// Emits the decoder counterpart. It writes into fmjpegDecoderArray at inputLabel and
+        /// relies on ModuleLibfmmedia already being defined when the snippet runs.
+        /// </summary>
+        public static string fmjpegDecoderCreateJS(ushort inputLabel)
+        {
+            return $"fmjpegDecoderArray[{inputLabel}] = new FMJPEGDecoder(ModuleLibfmmedia);";
+        }
+
+        /// <summary>
+        /// Each encoder keeps one YUV input buffer and one output buffer, both sized
+        /// width*height*3/2 bytes (4:2:0 layout). For example, 640x480 gives 460800 bytes. Encode
+        /// reallocates both only when the size changes. The array it returns is a view into the
+        /// module heap, so it is overwritten by the next Encode and must be copied if it is kept.
+        /// </summary>
+        public static string fmjpegEncoderJS =
+@"
+        class FMJPEGEncoder
+        {
+            constructor(module)
+            {
+                this.module = module;
+                this.encoder = module._fmjpeg_encoder_create();
+                this.result = module._fmjpeg_encoder_open(this.encoder);
+
+                this.width = 2;
+                this.height = 2;
+                this.yuvPtr = this.module._malloc(this.width * this.height * 3 / 2);
+                this.jpegPtr = this.module._malloc(this.width * this.height * 3 / 2);
+            }
+
+            Encode(yuvArray, width, height, quality, enableOptimize)
+            {
+                if (this.width !== width || this.height !== height)
+                {
+                    this.width = width;
+                    this.height = height;
+
+                    this.module._free(this.yuvPtr);
+                    this.yuvPtr = this.module._malloc(this.width * this.height * 3 / 2);
+
+                    this.module._free(this.jpegPtr);
+                    this.jpegPtr = this.module._malloc(this.width * this.height * 3 / 2);
+                }
+
+                this.module.HEAPU8.set(yuvArray, this.yuvPtr);
+
+                const _size = this.module._fmjpeg_encoder_encode(
+                    this.encoder,
+                    this.yuvPtr,
+                    width,
+                    height,
+                    quality,
+                    enableOptimize,
+                    this.jpegPtr
+                );
+                if (_size < 0) return null;
+
+                const encodedData = new Uint8Array(this.module.HEAPU8.buffer,  this.jpegPtr, _size);
+                return encodedData;
+            }
+
+            Close()
+            {
+                if (this.encoder) { this.module._fmjpeg_encoder_close(this.encoder); this.encoder = null; }
+                if (this.jpegPtr) { this.module._free(this.jpegPtr); this.jpegPtr = null; }
+                if (this.yuvPtr) { this.module._free(this.yuvPtr); this.yuvPtr = null; }
+            }
+        }
+        ";
+
+        /// <summary>
+        /// The JPEG input buffer only grows, to the largest input seen so far, starting at 8 bytes.
+        /// The YUV buffer only grows to the size fmjpeg_decoder_getYUVSize reports. GetWidth and
+        /// GetHeight return the cached size, which is refreshed only when the YUV buffer grows. A
+        /// smaller image therefore leaves the previous width and height in place. The returned
+        /// array is a view into the heap and stays valid only until the next Decode or Close.
+        /// </summary>
+        public static string fmjpegDecoderJS =
+@"
+        class FMJPEGDecoder
+        {
+            constructor(module)
+            {
+                this.module = module;
+                this.decoder = module._fmjpeg_decoder_create();
+                this.result = module._fmjpeg_decoder_open(this.decoder);
+
+                this.width = 2;
+                this.height = 2;
+
+                this.jpegSize = 8;
+                this.jpegPtr = this.module._malloc(this.jpegSize);
+
+                this.yuvSize = this.width * this.height * 3 / 2;
+                this.yuvPtr = this.module._malloc(this.yuvSize);
+            }
+
+            GetWidth()
+            {
+                //return this.module._fmjpeg_decoder_getWidth(this.decoder);
+                return this.width;
+            }
+
+            GetHeight()
+            {
+                //return this.module._fmjpeg_decoder_getHeight(this.decoder);
+                return this.height;
+            }
+
+            Decode(jpegArray)
+            {
+                if(this.jpegSize < jpegArray.length)
+                {
+                    this.jpegSize = jpegArray.length;
+                    this.module._free(this.jpegPtr);
+                    this.jpegPtr = this.module._malloc(this.jpegSize);
+                }
+
+                this.module.HEAPU8.set(jpegArray, this.jpegPtr);
+
+                const _yuvBufferSize = this.module._fmjpeg_decoder_getYUVSize(this.decoder, this.jpegPtr, jpegArray.length);
+                if(this.yuvSize < _yuvBufferSize)
+                {
+                    this.yuvSize = _yuvBufferSize;
+                    this.width = this.module._fmjpeg_decoder_getWidth(this.decoder);
+                    this.height = this.module._fmjpeg_decoder_getHeight(this.decoder);
+                    this.module._free(this.yuvPtr);
+                    this.yuvPtr = this.module._malloc(this.yuvSize);
+                }
+
+                const _size = this.module._fmjpeg_decoder_decode(this.decoder, this.jpegPtr, jpegArray.length, this.yuvPtr, this.yuvSize);
+                if (_size < 0) return null;
+                const decodedYUV = new Uint8Array(this.module.HEAPU8.buffer, this.yuvPtr, _size);
+                return decodedYUV;
+            }
+
+            Close()
+            {
+                if (this.decoder) { this.module._fmjpeg_decoder_close(this.decoder); this.decoder = null; }
+                if (this.jpegPtr) { this.module._free(this.jpegPtr); this.jpegPtr = null; }
+                if (this.yuvPtr) { this.module._free(this.yuvPtr); this.yuvPtr = null; }
+            }
+        }
+        ";
+
+        /// <summary>
+        /// Declares the instance arrays that the Create snippets index by label. It must be
+        /// evaluated before any of those snippets.
+        /// </summary>
+        public static string fmjpeg_core_InitJS =
+@"
+let fmjpegEncoderArray = [];
+let fmjpegDecoderArray = [];
+
+";
+
+    }
+}
