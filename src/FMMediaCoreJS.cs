@@ -89,8 +89,7 @@ namespace EvnoTro.FMMedia
         /// <summary>
         /// The JPEG input buffer only grows, to the largest input seen so far, starting at 8 bytes.
         /// The YUV buffer only grows to the size fmjpeg_decoder_getYUVSize reports. GetWidth and
-        /// GetHeight return the cached size, which is refreshed only when the YUV buffer grows. A
-        /// smaller image therefore leaves the previous width and height in place. The returned
+        /// GetHeight return the cached size, which every Decode refreshes. The returned
         /// array is a view into the heap and stays valid only until the next Decode or Close.
         /// </summary>
         public static string fmjpegDecoderJS =
@@ -137,11 +136,11 @@ namespace EvnoTro.FMMedia
                 this.module.HEAPU8.set(jpegArray, this.jpegPtr);
 
                 const _yuvBufferSize = this.module._fmjpeg_decoder_getYUVSize(this.decoder, this.jpegPtr, jpegArray.length);
+                this.width = this.module._fmjpeg_decoder_getWidth(this.decoder);
+                this.height = this.module._fmjpeg_decoder_getHeight(this.decoder);
                 if(this.yuvSize < _yuvBufferSize)
                 {
                     this.yuvSize = _yuvBufferSize;
-                    this.width = this.module._fmjpeg_decoder_getWidth(this.decoder);
-                    this.height = this.module._fmjpeg_decoder_getHeight(this.decoder);
                     this.module._free(this.yuvPtr);
                     this.yuvPtr = this.module._malloc(this.yuvSize);
                 }
