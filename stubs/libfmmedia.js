@@ -122,10 +122,13 @@ async function createModule()
         }
     }
 
+    // The bytes that the block at ptr holds: 0 where no block starts.
+    const capacity = ptr => blockSizes.get(ptr) || 0;
+
     // Writes bytes at ptr, never past the block there (nor past limit): their length, or -1.
     function write(ptr, bytes, limit = Infinity)
     {
-        if (bytes.length > Math.min(blockSizes.get(ptr) || 0, limit)) return -1;
+        if (bytes.length > Math.min(capacity(ptr), limit)) return -1;
         HEAPU8.set(bytes, ptr);
         return bytes.length;
     }
@@ -271,7 +274,7 @@ async function createModule()
                 return -1;
             }
             const sampleBytes = state.channels * 2;
-            const samples = Math.min(pcm.length / sampleBytes, frameSize, Math.floor((blockSizes.get(pcmPtr) || 0) / sampleBytes));
+            const samples = Math.min(pcm.length / sampleBytes, frameSize, Math.floor(capacity(pcmPtr) / sampleBytes));
             HEAPU8.set(pcm.subarray(0, samples * sampleBytes), pcmPtr);
             return samples;
         },
