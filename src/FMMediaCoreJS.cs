@@ -25,9 +25,11 @@ namespace EvnoTro.FMMedia
         }
 
         /// <summary>
-        /// Each encoder keeps one YUV input buffer and one output buffer, both sized
-        /// width*height*3/2 bytes (4:2:0 layout). For example, 640x480 gives 460800 bytes. Encode
-        /// reallocates both only when the size changes. The array it returns is a view into the
+        /// Each encoder keeps one YUV input buffer sized width*height*3/2 bytes (4:2:0 layout; for
+        /// example, 640x480 gives 460800 bytes) and one JPEG output buffer sized
+        /// (width+15)*(height+15)*6+2048 bytes, room for the largest JPEG of that frame: whole
+        /// 16-pixel blocks, at most six bytes a pixel, and the headers. Encode reallocates both only
+        /// when the size changes. The array it returns is a view into the
         /// module heap, so it is overwritten by the next Encode and must be copied if it is kept.
         /// </summary>
         public static string fmjpegEncoderJS =
@@ -43,7 +45,7 @@ namespace EvnoTro.FMMedia
                 this.width = 2;
                 this.height = 2;
                 this.yuvPtr = this.module._malloc(this.width * this.height * 3 / 2);
-                this.jpegPtr = this.module._malloc(this.width * this.height * 3 / 2);
+                this.jpegPtr = this.module._malloc((this.width + 15) * (this.height + 15) * 6 + 2048);
             }
 
             Encode(yuvArray, width, height, quality, enableOptimize)
@@ -57,7 +59,7 @@ namespace EvnoTro.FMMedia
                     this.yuvPtr = this.module._malloc(this.width * this.height * 3 / 2);
 
                     this.module._free(this.jpegPtr);
-                    this.jpegPtr = this.module._malloc(this.width * this.height * 3 / 2);
+                    this.jpegPtr = this.module._malloc((this.width + 15) * (this.height + 15) * 6 + 2048);
                 }
 
                 this.module.HEAPU8.set(yuvArray, this.yuvPtr);

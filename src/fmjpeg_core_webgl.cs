@@ -21,7 +21,8 @@ namespace EvnoTro.FMMedia
         }
 
         /// <summary>
-        /// Both buffers are sized width*height*3/2. For example, 2x2 gives 6 bytes, and they are
+        /// The YUV buffer is sized width*height*3/2 (for example, 2x2 gives 6 bytes) and the JPEG
+        /// buffer (width+15)*(height+15)*6+2048, room for the largest JPEG of that frame. Both are
         /// resized whenever the frame size changes. The returned view aliases jpegFramePtr, so it
         /// must be copied before the next Encode. Close has no guard, so calling it twice frees the
         /// same pointers twice.
@@ -41,7 +42,7 @@ class FMJPEGEncoder
         this.yuvBufferPtr = this.module._malloc(this.width * this.height * 3 / 2);
 
         
-        this.jpegFramePtr = this.module._malloc(this.width * this.height * 3 / 2);
+        this.jpegFramePtr = this.module._malloc((this.width + 15) * (this.height + 15) * 6 + 2048);
     }
 
     Encode(yuvArray, width, height, quality, enableOptimize)
@@ -54,7 +55,7 @@ class FMJPEGEncoder
             this.yuvBufferPtr = this.module._malloc(width * height * 3 / 2);
 
             this.module._free(this.jpegFramePtr);
-            this.jpegFramePtr = this.module._malloc(width * height * 3 / 2);
+            this.jpegFramePtr = this.module._malloc((width + 15) * (height + 15) * 6 + 2048);
         }
 
         this.module.HEAPU8.set(yuvArray, this.yuvBufferPtr);
@@ -130,10 +131,10 @@ class FMJPEGDecoder
         }
 
         const _size = this.module._fmjpeg_decoder_decode(this.decoder, jpegPtr, jpegArray.length, this.yuvBufferPtr, this.yuvBufferSize);
+        this.module._free(jpegPtr);
         if (_size < 0) return null;
         const decodedYUV = new Uint8Array(this.module.HEAPU8.buffer, this.yuvBufferPtr, _size);
 
-        this.module._free(jpegPtr);
         return decodedYUV;
     }
 

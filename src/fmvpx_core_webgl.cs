@@ -100,11 +100,11 @@ class FMVP8Decoder
 
 
         const _size = this.module._fmvpx_decoder_decode(this.decoder, vp8Ptr, vp8Array.length, this.yuvBufferPtr, this.yuvBufferSize);
+        this.module._free(vp8Ptr);
         if (_size < 0) return null;
 
         const decodedYUV = new Uint8Array(this.module.HEAPU8.buffer, this.yuvBufferPtr, _size);
 
-        this.module._free(vp8Ptr);
         return decodedYUV;
     }
 

@@ -32,6 +32,20 @@ console.log(decoded.length, fmjpegDecoderArray[0].GetWidth(), fmjpegDecoderArray
 
         [Theory]
         [MemberData(nameof(Variants.Names), MemberType = typeof(Variants))]
+        public void ASmallFrameAndANoisyFrameAtFullQualityFitTheOutputBuffer(string variant)
+        {
+            var output = Variants.Jpeg(variant, @"
+const noisy = new Uint8Array(64 * 48 * 3 / 2);
+for (let i = 0, s = 1; i < noisy.length; i++) { s = (Math.imul(s, 1103515245) + 12345) >>> 0; noisy[i] = s >>> 24; }
+const small = fmjpegDecoderArray[0].Decode(Uint8Array.from(fmjpegEncoderArray[0].Encode(frame(16, 16, 0), 16, 16, 90, false)));
+const large = fmjpegDecoderArray[0].Decode(Uint8Array.from(fmjpegEncoderArray[0].Encode(noisy, 64, 48, 100, false)));
+console.log(small.length, large.length);
+");
+            Assert.Equal("384 4608", output.Trim());
+        }
+
+        [Theory]
+        [MemberData(nameof(Variants.Names), MemberType = typeof(Variants))]
         public void BytesThatAreNotAJpegDecodeToNull(string variant)
         {
             var output = Variants.Jpeg(variant, "console.log(fmjpegDecoderArray[0].Decode(Uint8Array.from([1, 2, 3, 4, 5, 6, 7, 8, 9, 10])));");

@@ -27,10 +27,18 @@ console.log(lines.join('\n'));
 
         [Theory]
         [MemberData(nameof(Variants.Names), MemberType = typeof(Variants))]
-        public void DataThatIsNotVp8DecodesToNull(string variant)
+        public void DataThatIsNotVp8DecodesToNullAndLeavesNoBlockBehind(string variant)
         {
-            var output = Variants.Vp8(variant, "console.log(fmvpxDecoderArray[0].Decode(Uint8Array.from([1, 2, 3, 4, 5, 6, 7, 8, 9, 10])));");
-            Assert.Equal("null", output.Trim());
+            // The first Decode may grow a kept buffer; a block freed again is handed out once more at the same address.
+            var output = Variants.Vp8(variant, @"
+const data = Uint8Array.from([1, 2, 3, 4, 5, 6, 7, 8, 9, 10]);
+const probe = () => { const ptr = ModuleLibfmmedia._malloc(data.length); ModuleLibfmmedia._free(ptr); return ptr; };
+const result = fmvpxDecoderArray[0].Decode(data);
+const before = probe();
+fmvpxDecoderArray[0].Decode(data);
+console.log(result, probe() === before);
+");
+            Assert.Equal("null true", output.Trim());
         }
     }
 }
