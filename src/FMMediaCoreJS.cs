@@ -1,6 +1,3 @@
-using System.Linq.Expressions;
-using System.Reflection.Emit;
-
 namespace EvnoTro.FMMedia
 {
     public static partial class FMMediaCoreJS 
