@@ -72,8 +72,7 @@ namespace EvnoTro.FMMedia
                 );
                 if (_size < 0) return null;
 
-                const encodedData = new Uint8Array(this.module.HEAPU8.buffer,  this.jpegPtr, _size);
-                return encodedData;
+                return new Uint8Array(this.module.HEAPU8.buffer, this.jpegPtr, _size);
             }
 
             Close()
@@ -146,8 +145,7 @@ namespace EvnoTro.FMMedia
 
                 const _size = this.module._fmjpeg_decoder_decode(this.decoder, this.jpegPtr, jpegArray.length, this.yuvPtr, this.yuvSize);
                 if (_size < 0) return null;
-                const decodedYUV = new Uint8Array(this.module.HEAPU8.buffer, this.yuvPtr, _size);
-                return decodedYUV;
+                return new Uint8Array(this.module.HEAPU8.buffer, this.yuvPtr, _size);
             }
 
             Close()

@@ -70,8 +70,7 @@ class FMJPEGEncoder
         );
         if (_size < 0) return null;
 
-        const encodedData = new Uint8Array(this.module.HEAPU8.buffer,  this.jpegFramePtr, _size);
-        return encodedData;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.jpegFramePtr, _size);
     }
 
     Close()
@@ -133,9 +132,7 @@ class FMJPEGDecoder
         const _size = this.module._fmjpeg_decoder_decode(this.decoder, jpegPtr, jpegArray.length, this.yuvBufferPtr, this.yuvBufferSize);
         this.module._free(jpegPtr);
         if (_size < 0) return null;
-        const decodedYUV = new Uint8Array(this.module.HEAPU8.buffer, this.yuvBufferPtr, _size);
-
-        return decodedYUV;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.yuvBufferPtr, _size);
     }
 
     Close()

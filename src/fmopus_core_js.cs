@@ -58,8 +58,7 @@ class FMOPUSEncoder
         const length = this.module._fmopus_encoder_encode(this.encoder, this.pcmPtr, pcmArray.length, this.opusPtr, frameSize, pcmBitDepth);
         if (length <= 0) return null;
 
-        const encodedData = new Uint8Array(this.module.HEAPU8.buffer, this.opusPtr, length);
-        return encodedData;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.opusPtr, length);
     }
 
     Close()
@@ -121,8 +120,7 @@ class FMOPUSDecoder
         if (_sampleLength <= 0) return null;
 
         const _dataLength = _sampleLength * this.channels * (pcmBitDepth / 8);
-        const decodedData = new Uint8Array(this.module.HEAPU8.buffer, this.pcmPtr, _dataLength);
-        return decodedData;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.pcmPtr, _dataLength);
     }
 
     Close()

@@ -51,8 +51,7 @@ class FMVP8Encoder
         const _size = this.module._fmvpx_encoder_encode(this.encoder, this.yuvPtr, this.width, this.height, this.vp8Ptr);
 
         if (_size < 0) return null;
-        const encodedData = new Uint8Array(this.module.HEAPU8.buffer, this.vp8Ptr, _size);
-        return encodedData;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.vp8Ptr, _size);
     }
 
     Close()
@@ -118,8 +117,7 @@ class FMVP8Decoder
         this.width = this.module._fmvpx_decoder_getWidth(this.decoder);
         this.height = this.module._fmvpx_decoder_getHeight(this.decoder);
 
-        const decodedYUV = new Uint8Array(this.module.HEAPU8.buffer, this.yuvPtr, _size);
-        return decodedYUV;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.yuvPtr, _size);
     }
 
     Close()

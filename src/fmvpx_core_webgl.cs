@@ -48,8 +48,7 @@ class FMVP8Encoder
         const _size = this.module._fmvpx_encoder_encode(this.encoder, this.yuvBufferPtr, this.width, this.height, this.vp8FramePtr);
 
         if (_size < 0) return null;
-        const encodedData = new Uint8Array(this.module.HEAPU8.buffer, this.vp8FramePtr, _size);
-        return encodedData;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.vp8FramePtr, _size);
     }
 
     Close()
@@ -103,9 +102,7 @@ class FMVP8Decoder
         this.module._free(vp8Ptr);
         if (_size < 0) return null;
 
-        const decodedYUV = new Uint8Array(this.module.HEAPU8.buffer, this.yuvBufferPtr, _size);
-
-        return decodedYUV;
+        return new Uint8Array(this.module.HEAPU8.buffer, this.yuvBufferPtr, _size);
     }
 
     Close()
